@@ -1,5 +1,6 @@
 // Stand-in for BepInEx, the loader that hosts Valheim plug-ins: plug-in metadata, paths, the main-thread
-// invoker, logging to the console, and each plug-in's .cfg file in BepInEx's layout.
+// invoker (with no game loop here, it runs each call at once), logging to the console, and each plug-in's
+// .cfg file in BepInEx's layout.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
