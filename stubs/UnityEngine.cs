@@ -14,11 +14,9 @@ namespace UnityEngine
 
         public static void Destroy(Object obj)
         {
-            foreach (var component in obj is GameObject gameObject ? gameObject.components.ToArray() : new[] { (Component)obj })
-            {
-                component.gameObject.components.Remove(component);
-                component.Send("OnDestroy");
-            }
+            var component = (Component)obj;
+            component.gameObject.components.Remove(component);
+            component.Send("OnDestroy");
         }
     }
 
