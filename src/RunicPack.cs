@@ -532,10 +532,10 @@ namespace RunicPack
             KenazRune.DropsFrom.Add("gd_king", 1f, 4, 8);
 
             //Particles effects
-            var ToolBlue = PrefabManager.RegisterPrefab("runicpack", "vfx_blue_conection");
-            var ToolGreen = PrefabManager.RegisterPrefab("runicpack", "vfx_green_conection");
-            var ToolPurple = PrefabManager.RegisterPrefab("runicpack", "vfx_purple_conection");
-            var ToolRed = PrefabManager.RegisterPrefab("runicpack", "vfx_red_conection");
+            PrefabManager.RegisterPrefab("runicpack", "vfx_blue_conection");
+            PrefabManager.RegisterPrefab("runicpack", "vfx_green_conection");
+            PrefabManager.RegisterPrefab("runicpack", "vfx_purple_conection");
+            PrefabManager.RegisterPrefab("runicpack", "vfx_red_conection");
 
             SetupWatcher();
             _harmony.PatchAll();
