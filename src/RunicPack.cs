@@ -23,7 +23,7 @@ namespace RunicPack
         private const string ModGUID = Author + "." + ModName;
         private static string ConfigFileName = Author + "." + ModName + ".cfg";
         private static string ConfigFileFullPath = BepInEx.Paths.ConfigPath + Path.DirectorySeparatorChar + ConfigFileName;
-        public static readonly ManualLogSource GPLogger = BepInEx.Logging.Logger.CreateLogSource(ModName);
+        public static readonly ManualLogSource RunicPackLogger = BepInEx.Logging.Logger.CreateLogSource(ModName);
 
         private readonly Harmony _harmony = new Harmony(ModGUID);
     
@@ -561,13 +561,13 @@ namespace RunicPack
             if (!File.Exists(ConfigFileFullPath)) return;
             try
             {
-                GPLogger.LogDebug("ReadConfigValues called");
+                RunicPackLogger.LogDebug("ReadConfigValues called");
                 Config.Reload();
             }
             catch
             {
-                GPLogger.LogError($"There was an issue loading your {ConfigFileName}");
-                GPLogger.LogError("Please check your config entries for spelling and format!");
+                RunicPackLogger.LogError($"There was an issue loading your {ConfigFileName}");
+                RunicPackLogger.LogError("Please check your config entries for spelling and format!");
             }
         }
 
